@@ -10,7 +10,7 @@ using VideoOS.Platform.Client;
 using VideoOS.Platform.Data;
 using VideoOS.Platform.Messaging;
 using VideoOS.Platform.UI;
-using VideoOS.Platform.Util;
+using Message = VideoOS.Platform.Messaging.Message;
 using static DeviceMessageXML;
 using System.Collections.ObjectModel;
 using System.Xml.Serialization;
