@@ -71,7 +71,8 @@ namespace DrasaLin.Client
             InitializeComponent();
 
 
-            startDateTimePicker.CustomFormat = "yyyy-MM-dd hh:mm";
+            startDateTimePicker.CustomFormat = "yyyy-MM-dd HH:mm";
+            endDateTimePicker.CustomFormat = "yyyy-MM-dd HH:mm";
 
             reportTypeCbx.Items.Add(DailyReport);
             reportTypeCbx.Items.Add(MonthlyReport);
@@ -118,6 +119,7 @@ namespace DrasaLin.Client
         {
             base.Close();
 
+            _messageRegistrationObjects.ForEach(EnvironmentManager.Instance.UnRegisterReceiver);
             _messageRegistrationObjects.Clear();
         }
         private void ViewItemUserControlDoubleClick(object sender, EventArgs e)
@@ -197,7 +199,7 @@ namespace DrasaLin.Client
                 {
                     // One slot per calendar day, with both ends included. Example: the 3rd to the
                     // 7th gives 5 slots labelled MM/03 to MM/07.
-                    for (int i = 0; i <= this.endDateTimePicker.Value.Day - this.startDateTimePicker.Value.Day; i++)
+                    for (int i = 0; i <= (this.endDateTimePicker.Value.Date - this.startDateTimePicker.Value.Date).Days; i++)
                     {
                         peopleGreater0List.Add(new KeyValuePair<string, int>(this.startDateTimePicker.Value.AddDays(i).ToString("MM/dd"), 0));
                         peopleGreaterLimitList.Add(new KeyValuePair<string, int>(this.startDateTimePicker.Value.AddDays(i).ToString("MM/dd"), 0));
@@ -625,7 +627,7 @@ namespace DrasaLin.Client
             // 
             this.endDateTimePicker.Anchor = ((System.Windows.Forms.AnchorStyles)(((System.Windows.Forms.AnchorStyles.Top | System.Windows.Forms.AnchorStyles.Left) 
             | System.Windows.Forms.AnchorStyles.Right)));
-            this.endDateTimePicker.Format = System.Windows.Forms.DateTimePickerFormat.Time;
+            this.endDateTimePicker.Format = System.Windows.Forms.DateTimePickerFormat.Custom;
             this.endDateTimePicker.Location = new System.Drawing.Point(111, 79);
             this.endDateTimePicker.Name = "endDateTimePicker";
             this.endDateTimePicker.Size = new System.Drawing.Size(171, 21);
@@ -645,7 +647,7 @@ namespace DrasaLin.Client
             // 
             this.startDateTimePicker.Anchor = ((System.Windows.Forms.AnchorStyles)(((System.Windows.Forms.AnchorStyles.Top | System.Windows.Forms.AnchorStyles.Left) 
             | System.Windows.Forms.AnchorStyles.Right)));
-            this.startDateTimePicker.Format = System.Windows.Forms.DateTimePickerFormat.Time;
+            this.startDateTimePicker.Format = System.Windows.Forms.DateTimePickerFormat.Custom;
             this.startDateTimePicker.Location = new System.Drawing.Point(111, 48);
             this.startDateTimePicker.Name = "startDateTimePicker";
             this.startDateTimePicker.Size = new System.Drawing.Size(171, 21);
