@@ -290,8 +290,6 @@ public static class DeviceMessageXML
         [XmlType(Namespace = OnvifSchemaNamespace)]
         public class EventMessage
         {
-            [XmlAttribute]
-            public DateTime UtcTime { get; set; }
             [XmlArrayItem("SimpleItem")]
             public List<SimpleItem> Source { get; } = new List<SimpleItem>();
         }
