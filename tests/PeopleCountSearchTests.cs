@@ -106,12 +106,13 @@ namespace DrasaLin.Tests
         }
 
         [Fact]
-        public void MonthlyRegionalSearchAcrossAMonthEndRunsBothPasses()
+        public void RegionalSearchesAcrossAMonthEndAndMidnightRunBothPasses()
         {
             ViewItemUserControl panel = OpenPanel(out Item camera);
             StartDevice(camera,
                 "2026-01-29 10:00:00,Regional Count,in,2", "2026-01-29 10:05:00,Regional Count,in,10", "2026-01-29 11:00:00,Regional Count,in,40",
-                "2026-02-02 15:00:00,Regional Count,in,31", "2026-02-02 16:00:00,Regional Count,in,3", "2026-02-05 09:00:00,Regional Count,in,60");
+                "2026-02-02 15:00:00,Regional Count,in,31", "2026-02-02 16:00:00,Regional Count,in,3", "2026-02-05 09:00:00,Regional Count,in,60",
+                "2026-02-05 22:30:00,Regional Count,in,40", "2026-02-06 02:15:00,Regional Count,in,2", "2026-02-06 02:20:00,Regional Count,in,35");
 
             var published = Search(panel, new DateTime(2026, 1, 28, 0, 0, 0), new DateTime(2026, 2, 3, 0, 0, 0), 0, 1, 1);
 
@@ -119,6 +120,11 @@ namespace DrasaLin.Tests
             Assert.Equal(30, data.MinStayTime);
             Assert.Equal("01/28=0 01/29=2 01/30=0 01/31=0 02/01=0 02/02=1 02/03=0", Points(data.PointList[0]));
             Assert.Equal("01/28=0 01/29=1 01/30=0 01/31=0 02/01=0 02/02=1 02/03=0", Points(data.PointList[1]));
+
+            // Daily, from 22:00 to 02:30: one slot per hour across midnight.
+            data = Assert.Single(Search(panel, new DateTime(2026, 2, 5, 22, 0, 0), new DateTime(2026, 2, 6, 2, 30, 0), 0, 0, 1));
+            Assert.Equal("02/05 22:00=0 02/05 23:00=0 02/06 00:00=0 02/06 01:00=0 02/06 02:00=1", Points(data.PointList[0]));
+            Assert.Equal("02/05 22:00=1 02/05 23:00=0 02/06 00:00=0 02/06 01:00=0 02/06 02:00=1", Points(data.PointList[1]));
         }
 
         [Fact]
@@ -139,6 +145,10 @@ namespace DrasaLin.Tests
             Search(panel, start, start, 1, 0);
             Search(panel, start, start.AddHours(25), 1, 0);
             Search(panel, start, start.AddDays(32), 1, 1);
+            // Nor does a camera without a channel.
+            camera.Properties.Remove("Channel");
+            Search(panel, start, start.AddHours(5), 1, 0);
+            camera.Properties["Channel"] = "1";
             Assert.Empty(commands);
             Assert.True(searchButton.Enabled);
 

@@ -40,8 +40,7 @@ public static class DeviceMessageXML
     }
 
     /// <summary>
-    /// An xs:dateTime in UTC. A local time is converted first, so that both search passes ask the
-    /// device for the same range.
+    /// An xs:dateTime in UTC. A local time is converted first.
     /// </summary>
     public static string GetDateTimeString(DateTime time)
     {

@@ -176,7 +176,7 @@ namespace DrasaLin.Client
                     // full hour. Example: 08:20 to 17:05 gives 10 slots, labelled 08:00 through
                     // 17:00. The same labels are prepared in both regional series, so the later
                     // subtraction pairs matching hours.
-                    for (int i = 0; i <= this.endDateTimePicker.Value.Hour - this.startDateTimePicker.Value.Hour; i ++)
+                    for (int i = 0; i <= (int)(this.endDateTimePicker.Value - this.startDateTimePicker.Value.Date.AddHours(this.startDateTimePicker.Value.Hour)).TotalHours; i ++)
                     {
                         peopleGreater0List.Add(new KeyValuePair<string, int>(new DateTime(startDateTimePicker.Value.Year, startDateTimePicker.Value.Month,
                             startDateTimePicker.Value.Day, startDateTimePicker.Value.Hour, 0, 0).AddHours(i).ToString("MM/dd HH:mm"), 0));
@@ -248,6 +248,7 @@ namespace DrasaLin.Client
             catch (System.Exception)
             {
                 this.EnableButton();
+                return;
             }
 
             driverCommandData.Command = "POST:" + GetCommonAnalysisDataURL;
@@ -342,7 +343,7 @@ namespace DrasaLin.Client
                                         // removing and re-inserting at the same index, which keeps
                                         // the slot order. If no slot label matches, First throws
                                         // and the outer catch re-enables the button.
-                                        var index = peopleGreater0List.IndexOf(peopleGreater0List.First(p => p.Key.Contains(dataPoint.DateTime.ToLocalTime().Hour.ToString() + ":")));
+                                        var index = peopleGreater0List.IndexOf(peopleGreater0List.First(p => p.Key.Contains(dataPoint.DateTime.ToLocalTime().ToString("MM/dd HH:"))));
                                         peopleGreater0List.RemoveAt(index);
                                         // The regional count is taken from OutsideSubtotal, for
                                         // both passes and both report types.
@@ -360,7 +361,7 @@ namespace DrasaLin.Client
                                     if ((string)reportTypeCbx.SelectedItem == DailyReport)
                                     {
                                         var index = peopleGreaterLimitList.IndexOf(
-                                            peopleGreaterLimitList.First(p => p.Key.Contains(dataPoint.DateTime.ToLocalTime().Hour.ToString() + ":")));
+                                            peopleGreaterLimitList.First(p => p.Key.Contains(dataPoint.DateTime.ToLocalTime().ToString("MM/dd HH:"))));
                                         peopleGreaterLimitList.RemoveAt(index);
                                         peopleGreaterLimitList.Insert(index, new KeyValuePair<string, Int32>(dataPoint.DateTime.ToLocalTime().ToString("MM/dd HH:mm"), dataPoint.OutsideSubtotal));
                                     }
@@ -416,7 +417,7 @@ namespace DrasaLin.Client
                                 {
                                     if ((string)reportTypeCbx.SelectedItem == DailyReport)
                                     {
-                                        var index = peopleGreater0List.IndexOf(peopleGreater0List.First(p => p.Key.Contains(dataPoint.DateTime.ToLocalTime().Hour.ToString() + ":")));
+                                        var index = peopleGreater0List.IndexOf(peopleGreater0List.First(p => p.Key.Contains(dataPoint.DateTime.ToLocalTime().ToString("MM/dd HH:"))));
                                         peopleGreater0List.RemoveAt(index);
                                         peopleGreater0List.Insert(index, new KeyValuePair<string, Int32>(dataPoint.DateTime.ToLocalTime().ToString("MM/dd HH:mm"), dataPoint.OutsideSubtotal));
                                     }
@@ -432,7 +433,7 @@ namespace DrasaLin.Client
                                     if ((string)reportTypeCbx.SelectedItem == DailyReport)
                                     {
                                         var index = peopleGreaterLimitList.IndexOf(
-                                            peopleGreaterLimitList.First(p => p.Key.Contains(dataPoint.DateTime.ToLocalTime().Hour.ToString() + ":")));
+                                            peopleGreaterLimitList.First(p => p.Key.Contains(dataPoint.DateTime.ToLocalTime().ToString("MM/dd HH:"))));
                                         peopleGreaterLimitList.RemoveAt(index);
                                         peopleGreaterLimitList.Insert(index, new KeyValuePair<string, Int32>(dataPoint.DateTime.ToLocalTime().ToString("MM/dd HH:mm"), dataPoint.OutsideSubtotal));
                                     }
@@ -483,10 +484,8 @@ namespace DrasaLin.Client
                                         SearchPeopleCount = new GetPeopleCountSendMsg.GetPeopleCountStart.SearchPeopleCount()
                                     }
                                 };
-                                // Unlike the first request, these times are passed without
-                                // ToUniversalTime.
-                                getPeopleCount.Body.SearchPeopleCount.StartTime = DeviceMessageXML.GetDateTimeString(startDateTimePicker.Value);
-                                getPeopleCount.Body.SearchPeopleCount.EndTime = DeviceMessageXML.GetDateTimeString(endDateTimePicker.Value);
+                                getPeopleCount.Body.SearchPeopleCount.StartTime = DeviceMessageXML.GetDateTimeString(startDateTimePicker.Value.ToUniversalTime());
+                                getPeopleCount.Body.SearchPeopleCount.EndTime = DeviceMessageXML.GetDateTimeString(endDateTimePicker.Value.ToUniversalTime());
                                 getPeopleCount.Body.SearchPeopleCount.RuleType = (string)ruleTypeCbx.SelectedItem;
                                 getPeopleCount.Body.SearchPeopleCount.ReportType = (string)reportTypeCbx.SelectedItem == DailyReport ? GetPeopleCountSendMsg.ReportTypeDay : GetPeopleCountSendMsg.ReportTypeMonth;
                                 string channel = string.Empty;
@@ -538,8 +537,9 @@ namespace DrasaLin.Client
                     }
                 }
             }
-            catch (System.Exception)
+            catch (System.Exception ex)
             {
+                LogHelper.Instance.WriteException(ex, "DeviceResponseReceiver");
                 this.EnableButton();
             }
 
