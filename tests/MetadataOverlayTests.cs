@@ -88,6 +88,11 @@ namespace DrasaLin.Tests
             Assert.Equal("Hall", alarm.RuleName);
             Assert.Equal(1, alarm.AlarmCount);
 
+            // A rule named with the word Event raises no alarm; its frame is still drawn.
+            MetadataRecorder.Send(_device, Time.AddSeconds(1), Frame(Time.AddSeconds(1), "Event hall"));
+            WaitFor(() => RuleNames().SequenceEqual(new[] { "Event hall" }));
+            Assert.Equal(1, alarm.AlarmCount);
+
             MetadataRecorder.Send(_device, Time.AddSeconds(1), "<tt:MetadataStream " + Onvif + "><tt:VideoAnalytics><tt:Frame UtcTime=\""
                 + Stamp(Time.AddSeconds(1)) + "\"><tt:Object ObjectId=\"0\" Type=\"Rule\"/></tt:Frame></tt:VideoAnalytics></tt:MetadataStream>");
             Assert.Empty(_metadata._rules);

@@ -242,8 +242,9 @@ namespace DrasaLin.Client
             }
             catch (Exception)
             {
-                // On any failure the playback source is dropped, and the next recorded image
-                // builds a new one through the null check above.
+                // On any failure the playback source is closed and dropped, and the next recorded
+                // image builds a new one through the null check above.
+                _metadataPlaybackSource.Close();
                 _metadataPlaybackSource = null;
             }
         }
@@ -297,17 +298,25 @@ namespace DrasaLin.Client
                 }
                 if (message.Contains("Event"))
                 {
-                    var obj = DeserializeXml(message, typeof(CommonAnalysisEvent.MetadataStream)) as CommonAnalysisEvent.MetadataStream;
-                    // Only the first source item named Rule raises an alarm. Later items in the
-                    // same message are ignored.
-                    foreach (var item in obj.Event.NotificationMessage.Message.Message.Source)
+                    // A message that is no event notification, such as a rule named with the word,
+                    // is passed over like a shape that fails to parse.
+                    try
                     {
-                        if (item.Name == "Rule")
+                        var obj = DeserializeXml(message, typeof(CommonAnalysisEvent.MetadataStream)) as CommonAnalysisEvent.MetadataStream;
+                        // Only the first source item named Rule raises an alarm. Later items in the
+                        // same message are ignored.
+                        foreach (var item in obj.Event.NotificationMessage.Message.Message.Source)
                         {
-                            string Rule = item.Value;
-                            _Metadata.SetAlarm(Rule);
-                            break;
+                            if (item.Name == "Rule")
+                            {
+                                string Rule = item.Value;
+                                _Metadata.SetAlarm(Rule);
+                                break;
+                            }
                         }
+                    }
+                    catch (Exception)
+                    {
                     }
                 }
             }
