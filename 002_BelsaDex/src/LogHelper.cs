@@ -9,7 +9,7 @@ namespace BelsaDex
     public class LogHelper
     {
         public enum LogType { All, Information, Debug, Success, Failure, Warning, Error}
-        private static object logLock;
+        private static object logLock = new object();
         private  static LogHelper _instance;
         private static string logFileName;
         
@@ -20,16 +20,13 @@ namespace BelsaDex
         {
             get
             {
-                // The instance is created on first access without locking, so two threads racing
-                // here can each build the lock object.
+                // The instance is created on first access without locking; the lock object is
+                // made once, with the class.
                 if (_instance == null)
                 {
                     //如果类的实例不存在则创建，否则直接返回
                     _instance = new LogHelper();
-                    logLock = new object();
                     var currentDateStr = DateTime.Now.ToString("yyyy-MM-dd");
-                    // The file name is fixed by the date of first access, so after midnight lines
-                    // go to the new day folder but keep the old date's file name.
                     logFileName = currentDateStr + ".log";
                 }
                 return _instance;
@@ -48,13 +45,13 @@ namespace BelsaDex
                     Directory.CreateDirectory(exeCurrentDir + "\\Log");
                 }
                 var currentDateStr = DateTime.Now.ToString("yyyy-MM-dd");
+                // The file name follows the day folder, also after midnight.
+                logFileName = currentDateStr + ".log";
                 if (!Directory.Exists(exeCurrentDir + "\\Log\\" + currentDateStr))
                 {
                     Directory.CreateDirectory(exeCurrentDir + "\\Log\\" + currentDateStr);
                 }
-                // The hh format is a 12-hour clock with no AM/PM marker, so 09:15 and 21:15 both
-                // print as 09:15:00.
-                var logStrArr = new string[] { DateTime.Now.ToString("hh:mm:ss") + ": " + logType.ToString() + ": " + logContent };
+                var logStrArr = new string[] { DateTime.Now.ToString("HH:mm:ss") + ": " + logType.ToString() + ": " + logContent };
                 if (!string.IsNullOrEmpty(fileName))
                 {
                     // A caller name is prefixed, giving for example Camera_2024-01-01.log.

@@ -21,9 +21,7 @@ namespace BelsaDex
             // A null resolver stops the loader fetching external DTDs or entities referenced by
             // the file.
             doc.XmlResolver = null;
-            // This name differs from the one the other methods use, so this read is not serialised
-            // against their writes.
-            var mutex = new Mutex(false, "_ITC_XML_LOCK");
+            var mutex = new Mutex(false, "_XML_LOCK");
             try
             {
                 // If WaitOne throws, ReleaseMutex in finally runs on a mutex not owned and throws
@@ -39,6 +37,7 @@ namespace BelsaDex
             finally
             {
                 mutex.ReleaseMutex();
+                mutex.Dispose();
             }
         }
 
@@ -62,6 +61,7 @@ namespace BelsaDex
             finally
             {
                 mutex.ReleaseMutex();
+                mutex.Dispose();
             }
         }
 
@@ -89,6 +89,7 @@ namespace BelsaDex
             finally
             {
                 mutex.ReleaseMutex();
+                mutex.Dispose();
             }
         }
 
@@ -117,6 +118,7 @@ namespace BelsaDex
             finally
             {
                 mutex.ReleaseMutex();
+                mutex.Dispose();
             }
         }
 
@@ -147,6 +149,7 @@ namespace BelsaDex
             finally
             {
                 mutex.ReleaseMutex();
+                mutex.Dispose();
             }}
         public static XmlNodeList ReadConfig(string xmlPath, string nodestring)
         {
@@ -207,9 +210,8 @@ namespace BelsaDex
                 StreamWriter SW;
                 // The bool argument selects append when true or overwrite when false; it is not a
                 // node path.
-                SW = new StreamWriter(xmlPath,nodestring);    //Note: The second flag if true is to add to the end of the file instead of overwriting
-                SW.Write(xmlstring);
-                SW.Close();
+                using (SW = new StreamWriter(xmlPath,nodestring))    //Note: The second flag if true is to add to the end of the file instead of overwriting
+                    SW.Write(xmlstring);
             }
             catch (System.Exception ex)
             {
