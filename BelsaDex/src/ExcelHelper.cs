@@ -14,29 +14,29 @@ namespace BelsaDex
         {
             // The header is built in this string and the same variable is reused for each data
             // row.
-            string stringed = "";
+            string line = "";
             try
             {
                 System.IO.StreamWriter sw = new System.IO.StreamWriter(pathFile, false, System.Text.Encoding.Default);
                 //Write the title of csv
                 for (int i = 0; i < dt.Columns.Count; i++)
-                {  if (i > 0) stringed += ",";
-                    stringed += dt.Columns[i].ColumnName;
+                {  if (i > 0) line += ",";
+                    line += dt.Columns[i].ColumnName;
                 }
                 // Remove returns a new string that is discarded here, so the header is written
                 // unchanged with no trailing comma dropped.
-                stringed.Remove(stringed.Length - 1);
-                sw.WriteLine(stringed);
+                line.Remove(line.Length - 1);
+                sw.WriteLine(line);
                 //receive data from datatable and write it to csv
                 for (int i = 0; i < dt.Rows.Count; i++)
                 {
-                    stringed = "";
+                    line = "";
                     for (int j = 0, length = dt.Columns.Count; j < length; j++)
                     {
-                        if (j > 0 && j < length) stringed += ",";
+                        if (j > 0 && j < length) line += ",";
                         // A DBNull cell is not null, so it takes the quoted branch and becomes ""
                         // through ToString.
-                        if (dt.Rows[i][j] == null) stringed += "";
+                        if (dt.Rows[i][j] == null) line += "";
                         else
                         {
                             // Each value is trimmed, doubled quotes escape embedded quotes, and
@@ -44,20 +44,18 @@ namespace BelsaDex
                             string tempStr = dt.Rows[i][j].ToString().Trim();
                             tempStr = tempStr.Replace("\"", "\"\"");
                             tempStr = "\"" + tempStr + "\"";
-                            stringed += tempStr;
+                            line += tempStr;
                         }
                     }
-                    sw.WriteLine(stringed);
+                    sw.WriteLine(line);
                 }
                 // The writer is only closed on success; if a row throws, the file handle stays
                 // open until finalization.
                 sw.Close();
-                string result = "Data is exported to：" + pathFile;
-                Console.WriteLine(result);
+                Console.WriteLine("Data is exported to：" + pathFile);
             }
             catch (Exception ex)
-            { string result = "Export Error：" + pathFile;
-                Console.WriteLine(result);
+            { Console.WriteLine("Export Error：" + pathFile);
                 return false; 
             }
             return true;

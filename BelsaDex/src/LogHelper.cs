@@ -39,17 +39,17 @@ namespace BelsaDex
         {
             try
             {
-                var exeCurrentDir = @"C:\\MelnonexMilestoneConfig";
-                if (!Directory.Exists(exeCurrentDir + "\\Log"))
+                var configDir = @"C:\\MelnonexMilestoneConfig";
+                if (!Directory.Exists(configDir + "\\Log"))
                 {
-                    Directory.CreateDirectory(exeCurrentDir + "\\Log");
+                    Directory.CreateDirectory(configDir + "\\Log");
                 }
                 var currentDateStr = DateTime.Now.ToString("yyyy-MM-dd");
                 // The file name follows the day folder, also after midnight.
                 logFileName = currentDateStr + ".log";
-                if (!Directory.Exists(exeCurrentDir + "\\Log\\" + currentDateStr))
+                if (!Directory.Exists(configDir + "\\Log\\" + currentDateStr))
                 {
-                    Directory.CreateDirectory(exeCurrentDir + "\\Log\\" + currentDateStr);
+                    Directory.CreateDirectory(configDir + "\\Log\\" + currentDateStr);
                 }
                 var logStrArr = new string[] { DateTime.Now.ToString("HH:mm:ss") + ": " + logType.ToString() + ": " + logContent };
                 if (!string.IsNullOrEmpty(fileName))
@@ -66,7 +66,7 @@ namespace BelsaDex
                 lock (logLock)
                 {
                     
-                    File.AppendAllLines(exeCurrentDir + "\\Log\\" + currentDateStr + @"\" + fileName, logStrArr);
+                    File.AppendAllLines(configDir + "\\Log\\" + currentDateStr + @"\" + fileName, logStrArr);
                 }
             }
             catch (Exception ex)
@@ -78,18 +78,18 @@ namespace BelsaDex
             if (exception != null)
             {
                 var exceptionType = exception.GetType();
-                var logStrArr = string.Empty;
+                var logText = string.Empty;
                 if (!string.IsNullOrEmpty(specialText))
                 {
-                    logStrArr += specialText + Environment.NewLine;
+                    logText += specialText + Environment.NewLine;
                 }
-                logStrArr += "Exception: " + exceptionType.Name + Environment.NewLine;
-                logStrArr += "               Message: " + exception.Message + Environment.NewLine;
-                logStrArr += "               Source: " + exception.Source + Environment.NewLine;
-                logStrArr += "               StackTrace: " + exception.StackTrace + Environment.NewLine;
+                logText += "Exception: " + exceptionType.Name + Environment.NewLine;
+                logText += "               Message: " + exception.Message + Environment.NewLine;
+                logText += "               Source: " + exception.Source + Environment.NewLine;
+                logText += "               StackTrace: " + exception.StackTrace + Environment.NewLine;
                 // The whole block is passed as one entry, so only its first line carries the time
                 // and type prefix.
-                WriteLog(logStrArr, LogHelper.LogType.Error);
+                WriteLog(logText, LogHelper.LogType.Error);
             }
 
         }

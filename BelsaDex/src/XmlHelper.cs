@@ -169,8 +169,7 @@ namespace BelsaDex
                     XmlNode root = xmlDoc.SelectSingleNode(nodestring);
                     // The returned list stays tied to the loaded document, so it remains usable
                     // after the reader is disposed.
-                    XmlNodeList nodelist = root.ChildNodes;
-                    return nodelist;
+                    return root.ChildNodes;
                 }
             }
             catch (System.Exception ex)
@@ -203,14 +202,11 @@ namespace BelsaDex
                 return null;
             }
         }
-        public static bool WriteConfig(string xmlstring, string xmlPath, bool nodestring)
+        public static bool WriteConfig(string xmlstring, string xmlPath, bool append)
         {
             try
             {
-                StreamWriter SW;
-                // The bool argument selects append when true or overwrite when false; it is not a
-                // node path.
-                using (SW = new StreamWriter(xmlPath,nodestring))    //Note: The second flag if true is to add to the end of the file instead of overwriting
+                using (StreamWriter SW = new StreamWriter(xmlPath,append))    //Note: The second flag if true is to add to the end of the file instead of overwriting
                     SW.Write(xmlstring);
             }
             catch (System.Exception ex)
