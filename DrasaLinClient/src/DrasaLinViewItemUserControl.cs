@@ -468,7 +468,7 @@ namespace DrasaLin.Client
                             // Example: "30s" becomes "30", which parses to 30. All listed choices
                             // (5, 30, 60) fit in a byte.
                             string time = Regex.Replace((string)residenceTimeCbx.SelectedItem, "[^0-9]+", "");
-                            minStayTime = (byte)int.Parse(time);
+                            minStayTime = int.Parse(time);
 
                             // The first regional pass has finished. The same range, rule and
                             // report type are requested again with the residence time as the
@@ -527,9 +527,8 @@ namespace DrasaLin.Client
 
                         // The published series are the same collection instances this control
                         // fills. The next search clears them.
-                        var pcd = new PluginIntenalData.PeopleCountData(minStayTime, axisXTitle, pointList);
-                        var pcr = new Message(DrasaLinDefinition.SearchPeopleCountData, pcd);
-                        EnvironmentManager.Instance.SendMessage(pcr);
+                        EnvironmentManager.Instance.SendMessage(new Message(DrasaLinDefinition.SearchPeopleCountData,
+                            new PluginIntenalData.PeopleCountData(minStayTime, axisXTitle, pointList)));
 
                         // The search is complete, so the button is re-enabled only after the data
                         // has been published.

@@ -234,10 +234,10 @@ namespace DrasaLin.Client
                 // "A<tt:Extension>\r\nB</tt:Extension>C" the split gives ["A","B","C"], and
                 // element 1 is "B". Empty pieces are dropped, so at least two pieces are needed
                 // before element 1 is used.
-                string[] _messageString = message.Split(new[] { "<tt:Extension>\r\n", "</tt:Extension>" }, StringSplitOptions.RemoveEmptyEntries);
-                if (_messageString.Count() >= 2 && _messageString[1] != null)
+                string[] extensionParts = message.Split(new[] { "<tt:Extension>\r\n", "</tt:Extension>" }, StringSplitOptions.RemoveEmptyEntries);
+                if (extensionParts.Count() >= 2 && extensionParts[1] != null)
                 {
-                    _Metadata.AddDataToPlaybackQueue(_messageString[1]);
+                    _Metadata.AddDataToPlaybackQueue(extensionParts[1]);
                 }
             }
             catch (Exception)
@@ -309,8 +309,7 @@ namespace DrasaLin.Client
                         {
                             if (item.Name == "Rule")
                             {
-                                string Rule = item.Value;
-                                _Metadata.SetAlarm(Rule);
+                                _Metadata.SetAlarm(item.Value);
                                 break;
                             }
                         }
