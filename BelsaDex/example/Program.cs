@@ -1,4 +1,4 @@
-// Example of the BelsaDex helper library: one call of each of its jobs.
+// Example of the BelsaDex helper library: one call of each of its helpers.
 using System;
 using System.Data;
 using System.IO;
