@@ -26,8 +26,6 @@ namespace BelsaDex
                 {
                     //如果类的实例不存在则创建，否则直接返回
                     _instance = new LogHelper();
-                    var currentDateStr = DateTime.Now.ToString("yyyy-MM-dd");
-                    logFileName = currentDateStr + ".log";
                 }
                 return _instance;
             }
